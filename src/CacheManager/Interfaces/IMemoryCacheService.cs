@@ -1,0 +1,9 @@
+/*
+ * Lets callers empty all cached results; MemoryCacheService implements it.
+ */
+namespace CacheManager.Interfaces;
+
+public interface IMemoryCacheService
+{
+    void ClearCache();
+}

@@ -1,0 +1,16 @@
+namespace CacheManager
+{
+    /// <summary>
+    /// Has no members beyond an empty constructor.
+    /// </summary>
+    public class RedisCache
+    {
+
+
+        public RedisCache()
+        {
+
+        }
+
+    }
+}
