@@ -56,7 +56,7 @@ namespace CacheManager
                 }
                 
             }
-            else if (Warehouse != null && Warehouse == 0)
+            else if (Warehouse != null && Warehouse > 0)
             {
                 this.PartnerID = "RalsaFen_Warehouse_" + Warehouse;
                 this.CacheType = CacheTypeID;

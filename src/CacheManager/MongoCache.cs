@@ -51,7 +51,7 @@ namespace CacheManager
                     dynamic bsonDocList = new BsonDocument();
 
                     bsonDocList = BsonSerializer.Deserialize<IEnumerable<BsonDocument>>(JsonConvert.SerializeObject(CollectionDetails));
-                    collection.InsertManyAsync(bsonDocList);
+                    collection.InsertMany(bsonDocList);
                 }
                 else
                 {
@@ -61,7 +61,7 @@ namespace CacheManager
                     dynamic bsonDocList = new BsonDocument();
 
                     bsonDocList = BsonSerializer.Deserialize<IEnumerable<BsonDocument>>(JsonConvert.SerializeObject(CollectionDetails));
-                    collection.InsertManyAsync(bsonDocList);
+                    collection.InsertMany(bsonDocList);
                 }
 
                
