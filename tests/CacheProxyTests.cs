@@ -23,6 +23,9 @@ public interface IPricing
     [Cacheable(5)]
     int Price(int model);
 
+    [Cacheable(5)]
+    long Price(long model);
+
     [Cacheable(5, CacheUnit.Hours)]
     Task<int> PriceAsync(int model);
 
@@ -38,6 +41,12 @@ public interface IPricing
     int Plain(int model);
 
     int MarkedOnClass(int model);
+
+    [Cacheable(5)]
+    int Fail(int model);
+
+    [Cacheable(5)]
+    Task<int> FailAsync(int model);
 }
 
 public class Pricing : IPricing
@@ -51,6 +60,8 @@ public class Pricing : IPricing
         return model * 10;
     }
 
+    public long Price(long model) => model;
+
     public Task<int> PriceAsync(int model) => Task.FromResult(Price(model));
 
     public Box Make(int value) => Made = new Box { Value = value, Next = new Box { Value = value + 1 } };
@@ -63,6 +74,18 @@ public class Pricing : IPricing
 
     [Cacheable(5)]
     public int MarkedOnClass(int model) => Price(model);
+
+    public int Fail(int model)
+    {
+        Calls++;
+        throw new InvalidOperationException();
+    }
+
+    public Task<int> FailAsync(int model)
+    {
+        Calls++;
+        return Task.FromException<int>(new InvalidOperationException());
+    }
 }
 
 public class CacheProxyTests
@@ -109,6 +132,8 @@ public class CacheProxyTests
         Assert.NotSame(service.Made, box);
         Assert.NotSame(service.Made!.Next, box.Next);
         Assert.Equal(2, box.Next!.Value);
+        box.Next.Value = 9;
+        Assert.Equal(2, pricing.Make(1).Next!.Value);
 
         var first = await pricing.MakeAsync(5);
         var again = await pricing.MakeAsync(5);
@@ -131,7 +156,7 @@ public class CacheProxyTests
     }
 
     [Fact]
-    public void KeyLeavesOutCancellationTokensAndKeysObjectsByState()
+    public void KeyLeavesOutCancellationTokensKeysObjectsByStateAndTellsOverloadsApart()
     {
         using var source = new CancellationTokenSource();
         pricing.Lookup(new Box { Value = 1 }, CancellationToken.None);
@@ -140,6 +165,9 @@ public class CacheProxyTests
 
         pricing.Lookup(new Box { Value = 2 }, source.Token);
         Assert.Equal(2, service.Calls);
+
+        Assert.Equal(10, pricing.Price(1));
+        Assert.Equal(1L, pricing.Price(1L));
     }
 
     [Fact]
@@ -152,6 +180,16 @@ public class CacheProxyTests
         pricing.MarkedOnClass(1);
         pricing.MarkedOnClass(1);
         Assert.Equal(3, service.Calls);
+    }
+
+    [Fact]
+    public async Task FailingServiceRunsOnceAndItsOwnExceptionReachesTheCaller()
+    {
+        Assert.Throws<InvalidOperationException>(() => pricing.Fail(1));
+        Assert.Equal(1, service.Calls);
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => pricing.FailAsync(1));
+        Assert.Equal(2, service.Calls);
     }
 
     [Theory]

@@ -2,10 +2,10 @@
  * Wraps an interface implementation in a DispatchProxy that caches method results in IMemoryCache.
  * Each call looks for a Cacheable or DeepCacheable attribute on the implementing method first,
  * then on the interface method, and calls without one pass straight through. A marked call gets a
- * key built from the interface name, method name and serialized arguments. It then goes through
+ * key built from the interface name, method signature and serialized arguments. It then goes through
  * either a synchronous GetOrCreate path or, for Task<T> results, an async helper that awaits the
  * result before storing it. A failure in key building, caching or cloning is logged, and the call
- * falls back to invoking the target directly.
+ * falls back to invoking the target directly; an exception from the target itself reaches the caller.
  */
 using System.Reflection;
 using CacheManager.Extensions;
@@ -15,6 +15,7 @@ using Serilog;
 using System;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Text;
 
 namespace CacheManager.Proxy;
@@ -131,7 +132,7 @@ public class CacheProxy<T> : DispatchProxy where T : class
             }
 
             // 6. Synchronous caching path
-            return _cache!.GetOrCreate(cacheKey,
+            var cached = _cache!.GetOrCreate(cacheKey,
                                        entry =>
                                        {
                                            // Expiration is set on the entry before the target runs
@@ -140,15 +141,13 @@ public class CacheProxy<T> : DispatchProxy where T : class
                                            // the first miss.
                                            entry.AbsoluteExpirationRelativeToNow = duration;
                                            // If the target throws here, the exception leaves
-                                           // GetOrCreate, and the outer catch logs it and invokes
-                                           // the target once more without caching.
+                                           // GetOrCreate, and the outer catch hands it to the caller.
                                            var result = targetMethod.Invoke(_decorated, args);
                                            // The factory's return value is what GetOrCreate
                                            // stores, so in this path the clone is cached, and
-                                           // later hits return that same stored object without a
-                                           // new clone. Strings and boxed value types are not
-                                           // cloned. Null results are stored too and served until
-                                           // expiry.
+                                           // every call below gets its own copy of it. Strings
+                                           // and boxed value types are not cloned. Null results
+                                           // are stored too and served until expiry.
                                            if (needsCloning &&
                                                result?.GetType() is { } resultType &&
                                                resultType != typeof(string) &&
@@ -172,12 +171,18 @@ public class CacheProxy<T> : DispatchProxy where T : class
                                            return result;
                                        }
                                       );
+            return needsCloning && cached is not (null or string) && !cached.GetType().IsValueType ? cached.CloneDeep() : cached;
+        }
+        catch(TargetInvocationException e) when (e.InnerException != null)
+        {
+            // The target itself threw: its own exception goes to the caller, and it does not run again.
+            ExceptionDispatchInfo.Throw(e.InnerException);
+            throw;
         }
         catch(Exception e)
         {
-            // Anything thrown by attribute lookup, reflection or the cache ends up here. The
-            // target is then called directly, so a call that failed partway may run the target
-            // twice.
+            // Anything thrown by attribute lookup, reflection or the cache ends up here, and the
+            // target is then called directly.
             Logger.Error(e, e.Message);
 			// Defensive fallback - invoke target without caching
 			return targetMethod?.Invoke(_decorated, args);
@@ -195,6 +200,7 @@ public class CacheProxy<T> : DispatchProxy where T : class
     {
         // The read and the later Set are separate steps, so concurrent misses on one key each run
         // the target, and the last Set wins.
+        var targetRan = false;
         try
         {
             // Try get from cache first
@@ -205,7 +211,8 @@ public class CacheProxy<T> : DispatchProxy where T : class
             {
                 // Invoke returns the target's own Task<TResult>; the cast relies on the Task<>
                 // check made in Invoke.
-                var task   = (Task<TResult?>)targetMethod.Invoke(_decorated, args);
+                targetRan = true;
+                var task   = (Task<TResult?>)targetMethod.Invoke(_decorated, BindingFlags.DoNotWrapExceptions, null, args, null);
                 var result = await task;
                 cachedResult = result;
                 try
@@ -247,10 +254,10 @@ public class CacheProxy<T> : DispatchProxy where T : class
 
             return cachedResult;
         }
-        catch(Exception e)
+        catch(Exception e) when (!targetRan)
         {
-            // Failures from the target itself also land here. The target then runs a second time,
-            // and any exception from that run reaches the caller through the returned task.
+            // Failures from the target itself reach the caller through the returned task; only a
+            // failing lookup lands here, and the target then runs directly.
             Logger.Error(e, e.Message);
             // Fallback – execute method directly without using cache
             var task   = (Task<TResult?>)targetMethod.Invoke(_decorated, args);
@@ -269,7 +276,7 @@ private string GenerateCacheKey(MethodInfo method, object[]? args)
 {
     // 0.  No user arguments → still generate a deterministic key for consistency.
     if (args == null || args.Length == 0)
-        return $"{typeof(T).FullName}.{method.Name}:no-args";
+        return $"{typeof(T).FullName}.{method}:no-args";
 
     // 1.  Filter out framework "internal" arguments (e.g. CancellationToken)
     var materialArgs = args.Where(arg => arg?.GetType() != typeof(System.Threading.CancellationToken))
@@ -278,12 +285,13 @@ private string GenerateCacheKey(MethodInfo method, object[]? args)
     // Reached when every argument was a CancellationToken, so such calls share the no-argument
     // key. Null arguments pass the filter above and are kept.
     if (materialArgs.Length == 0)
-        return $"{typeof(T).FullName}.{method.Name}:no-args";
+        return $"{typeof(T).FullName}.{method}:no-args";
 
     // 2.  Serialise every argument into a stable string representation.
     var serializedParts = new List<string>();
     // Each argument adds one part joined by "|"; for example, GetUser(42, "abc", token) on
-    // Ns.IUserService gives "Ns.IUserService.GetUser:42|abc".
+    // Ns.IUserService gives
+    // "Ns.IUserService.Ns.User GetUser(Int32, System.String, System.Threading.CancellationToken):42|abc".
     foreach (var arg in materialArgs)
     {
         if (arg == null)
@@ -362,9 +370,9 @@ private string GenerateCacheKey(MethodInfo method, object[]? args)
 
     // 3.  Combine all argument serialisations, prefix with type + method info.
     var key = new StringBuilder();
-    // Only the interface's full name and the method name precede the arguments; parameter types
-    // are not part of the key.
-    key.Append($"{typeof(T).FullName}.{method.Name}:{string.Join("|", serializedParts)}");
+    // The interface's full name and the method's signature, with its return, parameter and generic
+    // argument types, precede the arguments, so overloads and generic instantiations get their own keys.
+    key.Append($"{typeof(T).FullName}.{method}:{string.Join("|", serializedParts)}");
     return key.ToString();
 }
 }
