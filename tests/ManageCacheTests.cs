@@ -6,6 +6,8 @@ using Xunit;
 
 namespace CacheManager.Tests;
 
+public record Quote(string Model, int Price);
+
 public class ManageCacheTests
 {
     [Fact]
@@ -25,6 +27,7 @@ public class ManageCacheTests
         Assert.True(partner.Remove());
         Assert.Equal("[]", partner.Get<string>(CacheConstant.PricingDetails));
         Assert.Equal("""[{ "Model" : "W1", "Price" : 5 }]""", warehouse.Get<string>(CacheConstant.PricingDetails));
+        Assert.Equal([new Quote("W1", 5)], warehouse.Get<Quote[]>(CacheConstant.PricingDetails));
         warehouse.Remove();
     }
 }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Newtonsoft.Json;
 
 namespace CacheManager
 {
@@ -78,14 +79,14 @@ namespace CacheManager
         }
 
         /// <summary>
-        /// The Mongo store returns a JSON string, which is handed back as T through dynamic
-        /// conversion.
+        /// The Mongo store returns a JSON string, which is handed back as is for string and
+        /// deserialized into any other T.
         /// </summary>
         T ICacheManager.Get<T>(string key)
         {
             dynamic data = client.Get(this.PartnerID, key);
 
-            return data;
+            return data == null || typeof(T) == typeof(string) ? data : JsonConvert.DeserializeObject<T>(data);
         }
 
         /// <summary>
