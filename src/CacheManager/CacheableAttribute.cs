@@ -2,7 +2,6 @@
  * Method attributes that switch on result caching and set how long a result lives; DeepCacheable
  * also asks for results to be deep-copied.
  */
-using CacheManager;
 namespace CacheManager;
 
 [AttributeUsage(AttributeTargets.Method)]

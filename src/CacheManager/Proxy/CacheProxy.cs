@@ -14,7 +14,6 @@ using Serilog;
 
 using System;
 using System.Linq;
-using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Text;
 
