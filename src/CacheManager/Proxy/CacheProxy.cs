@@ -15,7 +15,6 @@ using Serilog;
 using System;
 using System.Linq;
 using System.Runtime.ExceptionServices;
-using System.Text;
 
 namespace CacheManager.Proxy;
 
@@ -106,7 +105,7 @@ public class CacheProxy<T> : DispatchProxy where T : class
             // through the synchronous path, which caches the returned task object itself.
             var returnType = targetMethod!.ReturnType;
 
-            // 5. Handle Task-returning methods similar to MediatR pipeline behaviour
+            // Handle Task-returning methods similar to MediatR pipeline behaviour
             if (returnType.IsGenericType &&
                 returnType.GetGenericTypeDefinition() == typeof(Task<>)
                )
@@ -130,7 +129,7 @@ public class CacheProxy<T> : DispatchProxy where T : class
                                     );
             }
 
-            // 6. Synchronous caching path
+            // Synchronous caching path
             var cached = _cache!.GetOrCreate(cacheKey,
                                        entry =>
                                        {
@@ -211,9 +210,8 @@ public class CacheProxy<T> : DispatchProxy where T : class
                 // Invoke returns the target's own Task<TResult>; the cast relies on the Task<>
                 // check made in Invoke.
                 targetRan = true;
-                var task   = (Task<TResult?>)targetMethod.Invoke(_decorated, BindingFlags.DoNotWrapExceptions, null, args, null);
-                var result = await task;
-                cachedResult = result;
+                var task = (Task<TResult?>)targetMethod.Invoke(_decorated, BindingFlags.DoNotWrapExceptions, null, args, null);
+                cachedResult = await task;
                 try
                 {
                     // The original, uncloned result is stored with an absolute expiration of
@@ -259,9 +257,8 @@ public class CacheProxy<T> : DispatchProxy where T : class
             // failing lookup lands here, and the target then runs directly.
             Logger.Error(e, e.Message);
             // Fallback – execute method directly without using cache
-            var task   = (Task<TResult?>)targetMethod.Invoke(_decorated, args);
-            var result = await task;
-            return result;
+            var task = (Task<TResult?>)targetMethod.Invoke(_decorated, args);
+            return await task;
         }
     }
 
@@ -368,10 +365,8 @@ private string GenerateCacheKey(MethodInfo method, object[]? args)
     }
 
     // 3.  Combine all argument serialisations, prefix with type + method info.
-    var key = new StringBuilder();
     // The interface's full name and the method's signature, with its return, parameter and generic
     // argument types, precede the arguments, so overloads and generic instantiations get their own keys.
-    key.Append($"{typeof(T).FullName}.{method}:{string.Join("|", serializedParts)}");
-    return key.ToString();
+    return $"{typeof(T).FullName}.{method}:{string.Join("|", serializedParts)}";
 }
 }
