@@ -45,12 +45,9 @@ namespace CacheManager
                 var mongoDatabase = dbClient.GetDatabase(EnterprisePartnerDB);
                 var collection = mongoDatabase.GetCollection<BsonDocument>(CollectionName);
 
-                var dbListCollection = mongoDatabase.ListCollections().ToList();
                 if (!this.CollectionExists(mongoDatabase, CollectionName))
                 {
-                    dynamic bsonDocList = new BsonDocument();
-
-                    bsonDocList = BsonSerializer.Deserialize<IEnumerable<BsonDocument>>(JsonConvert.SerializeObject(CollectionDetails));
+                    dynamic bsonDocList = BsonSerializer.Deserialize<IEnumerable<BsonDocument>>(JsonConvert.SerializeObject(CollectionDetails));
                     collection.InsertMany(bsonDocList);
                 }
                 else
@@ -58,9 +55,7 @@ namespace CacheManager
                     // Dropping the collection first makes Set a full replace rather than an
                     // append.
                     mongoDatabase.DropCollection(CollectionName);
-                    dynamic bsonDocList = new BsonDocument();
-
-                    bsonDocList = BsonSerializer.Deserialize<IEnumerable<BsonDocument>>(JsonConvert.SerializeObject(CollectionDetails));
+                    dynamic bsonDocList = BsonSerializer.Deserialize<IEnumerable<BsonDocument>>(JsonConvert.SerializeObject(CollectionDetails));
                     collection.InsertMany(bsonDocList);
                 }
 
