@@ -29,13 +29,13 @@ namespace CacheManager
     /// </summary>
     public class ManageCache : ICacheManager
     {
-        private string PartnerID;
+        private string DatabaseName;
         private int CacheType;
         MongoCache client;
 
         public ManageCache()
         {
-            this.PartnerID = string.Empty;
+            this.DatabaseName = string.Empty;
             this.CacheType = 0;
 
         }
@@ -49,7 +49,7 @@ namespace CacheManager
         {
             if (EnterprisePartnerID > 0)
             {
-                this.PartnerID = "RalsaFen_Partner_" + EnterprisePartnerID;
+                this.DatabaseName = "RalsaFen_Partner_" + EnterprisePartnerID;
                 this.CacheType = CacheTypeID;
                 if (CacheTypeID == 1)
                 {
@@ -59,7 +59,7 @@ namespace CacheManager
             }
             else if (Warehouse != null && Warehouse > 0)
             {
-                this.PartnerID = "RalsaFen_Warehouse_" + Warehouse;
+                this.DatabaseName = "RalsaFen_Warehouse_" + Warehouse;
                 this.CacheType = CacheTypeID;
                 if (CacheTypeID == 1)
                 {
@@ -75,7 +75,7 @@ namespace CacheManager
         /// </summary>
         void ICacheManager.Set<T>(string key, T value)
         {
-              client.Set(this.PartnerID, key, value);
+              client.Set(this.DatabaseName, key, value);
         }
 
         /// <summary>
@@ -84,7 +84,7 @@ namespace CacheManager
         /// </summary>
         T ICacheManager.Get<T>(string key)
         {
-            dynamic data = client.Get(this.PartnerID, key);
+            dynamic data = client.Get(this.DatabaseName, key);
 
             return data == null || typeof(T) == typeof(string) ? data : JsonConvert.DeserializeObject<T>(data);
         }
@@ -94,7 +94,7 @@ namespace CacheManager
         /// </summary>
         bool ICacheManager.Remove()
         {
-            return client.Remove(this.PartnerID);
+            return client.Remove(this.DatabaseName);
         }
 
         bool ICacheManager.RemoveAll()
