@@ -1,5 +1,5 @@
 /*
- * Jobs 1 to 4: result caching through AddCachedService and CacheProxy, the Task<T> path,
+ * Result caching through AddCachedService and CacheProxy, the Task<T> path,
  * DeepCacheable copies and emptying the cache; then the rules they rest on.
  */
 using CacheManager;

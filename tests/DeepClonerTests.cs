@@ -1,5 +1,5 @@
 /*
- * Job 5: the DeepCloner extension methods copy an object graph; Clone keeps shared and cyclic
+ * The DeepCloner extension methods copy an object graph; Clone keeps shared and cyclic
  * references as one copy.
  */
 using CacheManager.Extensions;

@@ -1,5 +1,5 @@
 /*
- * Job 6: a partner's and a warehouse's cache in MongoDB through ICacheManager, against the
+ * A partner's and a warehouse's cache in MongoDB through ICacheManager, against the
  * MongoDB stand-in that stubs/with-mongo.sh starts.
  */
 using Xunit;
